@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace ZenveLin.Interop;
+
+/// <summary>
+/// Both fields share offset zero, so the four-byte union holds only one handle form at a time.
+/// </summary>
+[StructLayout( LayoutKind.Explicit, Size = 4, Pack = 4 )]
+[TypeIdentifier( "D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop.__MIDL_IWinTypes_0009" )]
+public struct __MIDL_IWinTypes_0009
+{
+	[FieldOffset( 0 )]
+	public int hInproc;
+
+	[FieldOffset( 0 )]
+	public int hRemote;
+}
+
+/// <summary>
+/// Field order and four-byte packing must match the native remotable handle layout.
+/// </summary>
+[StructLayout( LayoutKind.Sequential, Pack = 4 )]
+[TypeIdentifier( "D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._RemotableHandle" )]
+public struct _RemotableHandle
+{
+	public int fContext;
+
+	public __MIDL_IWinTypes_0009 u;
+}
