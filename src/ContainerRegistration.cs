@@ -133,6 +133,18 @@ namespace ZenveLin
                     .As<IClientUtilityInvoker>()
                     .SingleInstance();
 
+                builder.RegisterType<ClientLdapHelper>()
+                    .As<IClientLdapHelper>()
+                    .SingleInstance();
+
+                builder.RegisterType<GarsaviaClientApiClient>()
+                    .As<IGarsaviaClientApiClient>()
+                    .SingleInstance();
+
+                builder.RegisterType<GarsaviaCredentialProviderStateService>()
+                    .As<IGarsaviaCredentialProviderStateService>()
+                    .SingleInstance();
+
                 // Runs inside Build(), so ContainerHolder.Container is already set when the
                 // startup steps below resolve services.
                 builder.RegisterBuildCallback(c =>
@@ -236,7 +248,7 @@ namespace ZenveLin
 
         private static void InitializeLdapTimeouts()
         {
-            var dataHelper = container.Resolve<IClientDataHelper>();
+            var dataHelper = container.Resolve<IClientLdapHelper>();
             dataHelper.InitDefaultTimeoutsForClient();
         }
 

@@ -9,7 +9,6 @@ namespace ZenveLin
 {
     using Abstract.COM;
     using Autofac;
-    using Interop = ZenveLin.Interop;
 
     // ICredentialProviderFilter
     [ComVisible(true)]

@@ -4,7 +4,6 @@ using GarsaviaSharedCode;
 using GarsaviaSharedCode.Abstract;
 using GarsaviaSharedCode.Abstract.ActiveDirectory;
 using GarsaviaSharedCode.Abstract.DotNetFramework;
-using GarsaviaSharedCode.Constants;
 using GarsaviaSharedCode.Models;
 
 namespace ZenveLin.Concrete
@@ -56,7 +55,7 @@ namespace ZenveLin.Concrete
 
                 // Runs only after a successful ping. A configured test scenario throws here, which
                 // is caught below and reported as a failed ping.
-                testingHelper.ExecuteTestThrowIfScenarioConfigured();
+                testingHelper.ExecuteTestThrowIfScenarioConfigured(TestScenario.ClientLdap_FailAfterPing);
 
                 return true;
             }
@@ -69,7 +68,7 @@ namespace ZenveLin.Concrete
 
         private TimeSpan ReadLdapTimeout(string regValueName, uint defaultValue)
         {
-            uint value = registryOperations.ReadDWordFromHKLM(LocalStorage.CurrentRegistryRoot, regValueName, defaultValue);
+            uint value = registryOperations.ReadDWordFromHKLM(Constants.LocalStorage.CurrentRegistryRoot, regValueName, defaultValue);
 
             // Enforce min/max on timeout values.
             return TimeSpan.FromSeconds(Math.Min(Math.Max(value, 5), 120));

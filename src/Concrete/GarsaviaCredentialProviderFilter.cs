@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using ZenveLin.Abstract;
 using ZenveLin.Interop;
+using ZenveLin.Models;
 using GarsaviaClientSharedCode.Abstract;
 using GarsaviaClientSharedCode.Models;
 using GarsaviaSharedCode;

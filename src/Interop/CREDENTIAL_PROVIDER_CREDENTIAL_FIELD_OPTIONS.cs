@@ -7,7 +7,6 @@ namespace ZenveLin.Interop
     /// Flag values that can be combined, so CPCFO_ENABLE_PASSWORD_REVEAL with CPCFO_NUMBERS_ONLY
     /// gives 9.
     /// </summary>
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop.CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS")]
     public enum CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS
     {
         CPCFO_NONE = 0,

@@ -6,7 +6,6 @@ namespace ZenveLin.Interop;
 /// Values mirror the native credential provider interface; the numbers must not change or the
 /// provider's reply is misread.
 /// </summary>
-[TypeIdentifier( "D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE" )]
 public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE
 {
 	CPGSR_NO_CREDENTIAL_NOT_FINISHED = 0,
@@ -19,7 +18,6 @@ public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE
 /// Order differs from StatusIconKind, where Success is 1 and Error is 3, so map by name, never by
 /// cast.
 /// </summary>
-[TypeIdentifier( "D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_STATUS_ICON" )]
 public enum _CREDENTIAL_PROVIDER_STATUS_ICON
 {
 	CPSI_NONE = 0,
@@ -31,7 +29,6 @@ public enum _CREDENTIAL_PROVIDER_STATUS_ICON
 /// <summary>
 /// Numeric values must match the native scenario codes.
 /// </summary>
-[TypeIdentifier( "D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_USAGE_SCENARIO" )]
 public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
 {
 	CPUS_INVALID = 0,
@@ -40,4 +37,34 @@ public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
 	CPUS_CHANGE_PASSWORD = 3,
 	CPUS_CREDUI = 4,
 	CPUS_PLAP = 5,
+}
+
+public enum _CREDENTIAL_PROVIDER_FIELD_TYPE
+{
+	CPFT_INVALID = 0,
+	CPFT_LARGE_TEXT = 1,
+	CPFT_SMALL_TEXT = 2,
+	CPFT_COMMAND_LINK = 3,
+	CPFT_EDIT_TEXT = 4,
+	CPFT_PASSWORD_TEXT = 5,
+	CPFT_TILE_IMAGE = 6,
+	CPFT_CHECKBOX = 7,
+	CPFT_COMBOBOX = 8,
+	CPFT_SUBMIT_BUTTON = 9,
+}
+
+public enum _CREDENTIAL_PROVIDER_FIELD_STATE
+{
+	CPFS_HIDDEN = 0,
+	CPFS_DISPLAY_IN_SELECTED_TILE = 1,
+	CPFS_DISPLAY_IN_DESELECTED_TILE = 2,
+	CPFS_DISPLAY_IN_BOTH = 3,
+}
+
+public enum _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE
+{
+	CPFIS_NONE = 0,
+	CPFIS_READONLY = 1,
+	CPFIS_DISABLED = 2,
+	CPFIS_FOCUSED = 3,
 }

@@ -28,3 +28,35 @@ public struct _RemotableHandle
 
 	public __MIDL_IWinTypes_0009 u;
 }
+
+/// <summary>
+/// Serialized credential handed between LogonUI, the providers and LSA; the buffer is owned by
+/// whoever receives it.
+/// </summary>
+[StructLayout( LayoutKind.Sequential, Pack = 4 )]
+public struct _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION
+{
+	public uint ulAuthenticationPackage;
+
+	public System.Guid clsidCredentialProvider;
+
+	public uint cbSerialization;
+
+	public System.IntPtr rgbSerialization;
+}
+
+/// <summary>
+/// One field of a tile; the label is a native wide string.
+/// </summary>
+[StructLayout( LayoutKind.Sequential, Pack = 4 )]
+public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR
+{
+	public uint dwFieldID;
+
+	public _CREDENTIAL_PROVIDER_FIELD_TYPE cpft;
+
+	[MarshalAs( UnmanagedType.LPWStr )]
+	public string pszLabel;
+
+	public System.Guid guidFieldType;
+}
