@@ -558,15 +558,20 @@ namespace ZenveLin
 
 		/// <summary>
 		/// Already failed over: returns failedOverResult without retrying. Otherwise the exception,
-		/// if any, is logged and the same call is run again through the public entry point, which
-		/// rechecks initialization.
+		/// if any, is logged, the provider is marked failed over and the same call is run again
+		/// through the public entry point, which rechecks initialization and then reaches the
+		/// system provider.
 		/// </summary>
 		private int HandleFailOver(Exception ex, Func<int> function, int failedOverResult = HResultFailure)
 		{
 			if(ex != null) 
 				FatalErrorLogger.Fatal(Constants.CurrentAppTitle, Constants.CurrentAppName, ex);
 
-			return this.failedOver ? failedOverResult : function.Invoke();
+			if (this.failedOver)
+				return failedOverResult;
+
+			this.failedOver = true;
+			return function.Invoke();
 		}
 
 		private int HandleFailOver(Func<int> function, int failedOverResult = HResultFailure)
