@@ -99,8 +99,7 @@ namespace LogonUi
             Console.WriteLine("Shown fields:");
             foreach (var descriptor in descriptors)
             {
-                credential.GetFieldState(descriptor.dwFieldID, out var state, out _);
-                if (state != _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN)
+                if (credential.GetFieldState(descriptor.dwFieldID, out var state, out _) == 0 && state != _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN)
                 {
                     credential.GetStringValue(descriptor.dwFieldID, out var value);
                     Console.WriteLine($"  {descriptor.dwFieldID} {state}: {value}");

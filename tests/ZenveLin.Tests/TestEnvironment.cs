@@ -24,6 +24,17 @@ namespace ZenveLin.Tests
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Directory.CreateDirectory(DataFolder);
+
+            // Windows' password provider, creatable through COM activation; this also loads the
+            // ole32 stand-in, which CredentialProvider needs.
+            Windows.PasswordProvider.Register();
+        }
+
+        /// <summary>
+        /// Runs the static constructor.
+        /// </summary>
+        public static void Init()
+        {
         }
 
         public static string DataFolder => Path.Combine(Root, "ProgramData", "Garsavia");
