@@ -113,8 +113,15 @@ namespace LogonUi
 
             if (submit)
             {
-                hr = credential.GetSerialization(out var response, out _, out var text, out var icon);
+                hr = credential.GetSerialization(out var response, out var serialization, out var text, out var icon);
                 Console.WriteLine($"GetSerialization: 0x{hr:X8} {response} \"{text}\" {icon}");
+                if (response == _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED)
+                {
+                    var status = Windows.Lsa.LogonUser(serialization.ulAuthenticationPackage, serialization.rgbSerialization, serialization.cbSerialization);
+                    Console.WriteLine($"LSA: 0x{status:X8}");
+                    hr = credential.ReportResult(status, 0, out text, out icon);
+                    Console.WriteLine($"ReportResult: 0x{hr:X8} \"{text}\" {icon}");
+                }
             }
 
             credential.UnAdvise();

@@ -26,6 +26,7 @@ namespace ZenveLin.Concrete
         private readonly IUserPasswordChangeContextDataProvider contextDataProvider;
         private readonly IClientLdapHelper ldapHelper;
         private readonly IPrincipalIdentifier principalIdentifier;
+        private readonly IStatusReporter statusReporter;
         private readonly IDictionary<uint, CredentialFieldData> fieldData = new Dictionary<uint, CredentialFieldData>();
         private ICredentialProviderCredentialEvents events;
         private string loadedUserName;
@@ -37,7 +38,8 @@ namespace ZenveLin.Concrete
             IEnforcedPasswordPolicyList policyList,
             IUserPasswordChangeContextDataProvider contextDataProvider,
             IClientLdapHelper ldapHelper,
-            IPrincipalIdentifier principalIdentifier)
+            IPrincipalIdentifier principalIdentifier,
+            IStatusReporter statusReporter)
         {
             this.innerCredential = innerCredential;
             this.loggerService = loggerService;
@@ -46,6 +48,7 @@ namespace ZenveLin.Concrete
             this.contextDataProvider = contextDataProvider;
             this.ldapHelper = ldapHelper;
             this.principalIdentifier = principalIdentifier;
+            this.statusReporter = statusReporter;
         }
 
         public event EventHandler PoliciesTextUpdated;
@@ -151,8 +154,23 @@ namespace ZenveLin.Concrete
         public int GetSerialization(out _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr, out _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs, out string ppszOptionalStatusText, out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
             => innerCredential.GetSerialization(out pcpgsr, out pcpcs, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
 
+        /// <summary>
+        /// The inner credential's account of the outcome, which the status reporter may replace
+        /// with the reasons a new password was rejected. The two icon enums differ in their
+        /// values, so they are mapped by name.
+        /// </summary>
         public int ReportResult(int ntsStatus, int ntsSubstatus, out string ppszOptionalStatusText, out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
-            => innerCredential.ReportResult(ntsStatus, ntsSubstatus, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
+        {
+            var result = innerCredential.ReportResult(ntsStatus, ntsSubstatus, out var innerText, out var innerIcon);
+            innerCredential.GetUserSid(out var userSid);
+            var innerIconKind = (StatusIconKind)Enum.Parse(typeof(StatusIconKind), innerIcon.ToString().Substring("CPSI_".Length), true);
+
+            var status = statusReporter.ReportStatus(ntsStatus, ntsSubstatus, userSid, GetFieldData(FieldIds.SFI_USERNAME).ValueAs<string>(), result, innerIconKind, innerText);
+
+            ppszOptionalStatusText = status.Text;
+            pcpsiOptionalStatusIcon = (_CREDENTIAL_PROVIDER_STATUS_ICON)Enum.Parse(typeof(_CREDENTIAL_PROVIDER_STATUS_ICON), "CPSI_" + status.IconKind, true);
+            return result;
+        }
 
         public int GetUserSid(out string sid) => innerCredential.GetUserSid(out sid);
 

@@ -34,7 +34,8 @@ namespace GarsaviaSharedCode.Abstract.ActiveDirectory
     public interface IDomainNameConverter
     {
         /// <summary>
-        /// Null for a domain the directory does not know.
+        /// A name that the directory does not know as a domain, such as this machine's, comes back
+        /// as it is.
         /// </summary>
         string GetDnsNameFromDomainName(string netBiosName);
     }
@@ -123,7 +124,7 @@ namespace GarsaviaSharedCode.Concrete.ActiveDirectory
     {
         public string GetDnsNameFromDomainName(string netBiosName)
         {
-            return Windows.ActiveDirectory.FindDomain(Windows.ActiveDirectory.Load(), netBiosName ?? string.Empty)?.DnsName;
+            return Windows.ActiveDirectory.FindDomain(Windows.ActiveDirectory.Load(), netBiosName ?? string.Empty)?.DnsName ?? netBiosName;
         }
     }
 

@@ -78,6 +78,11 @@ namespace Windows
             return domain?.Users.FirstOrDefault(u => string.Equals(u.AccountName, accountName, StringComparison.OrdinalIgnoreCase));
         }
 
+        public static void Save(DirectoryData directory)
+        {
+            File.WriteAllText(FilePath, JsonConvert.SerializeObject(directory, Formatting.Indented));
+        }
+
         public static DirectoryDomain FindDomainOfSid(DirectoryData directory, string sid, out DirectoryUser user)
         {
             foreach (var domain in directory.Domains)

@@ -120,7 +120,8 @@ namespace ZenveLin.Tests
                 new EnforcedPasswordPolicyList(),
                 container.Resolve<IUserPasswordChangeContextDataProvider>(),
                 container.Resolve<IClientLdapHelper>(),
-                container.Resolve<IPrincipalIdentifier>())
+                container.Resolve<IPrincipalIdentifier>(),
+                container.Resolve<IStatusReporter>())
             { Scenario = _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD };
 
             tile.SetStringValue(FieldIds.SFI_USERNAME, "CORP\\alice");

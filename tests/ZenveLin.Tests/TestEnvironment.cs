@@ -28,6 +28,9 @@ namespace ZenveLin.Tests
             // Windows' password provider, creatable through COM activation; this also loads the
             // ole32 stand-in, which CredentialProvider needs.
             Windows.PasswordProvider.Register();
+
+            // As the COM classes do first, for tests that start with the container.
+            ContainerRegistration.InitGlobalNames();
         }
 
         /// <summary>
