@@ -130,22 +130,7 @@ namespace GarsaviaSharedCode.Concrete.ActiveDirectory
 
     public class PrincipalIdentifier : IPrincipalIdentifier
     {
-        public string[] SplitFqun(string fqun)
-        {
-            var backslash = fqun.IndexOf('\\');
-            if (backslash >= 0)
-            {
-                return new[] { fqun.Substring(0, backslash), fqun.Substring(backslash + 1) };
-            }
-
-            var at = fqun.LastIndexOf('@');
-            if (at >= 0)
-            {
-                return new[] { fqun.Substring(at + 1), fqun.Substring(0, at) };
-            }
-
-            return new[] { fqun };
-        }
+        public string[] SplitFqun(string fqun) => Windows.ActiveDirectory.SplitName(fqun);
 
         public string GetFqunFromSid(string sid)
         {

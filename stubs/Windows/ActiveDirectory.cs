@@ -73,6 +73,21 @@ namespace Windows
                 string.Equals(d.NetBiosName, name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// "DOMAIN\\user" and "user@domain" give {domain, user}; a bare name gives {name}.
+        /// </summary>
+        public static string[] SplitName(string name)
+        {
+            var backslash = name.IndexOf('\\');
+            if (backslash >= 0)
+            {
+                return new[] { name.Substring(0, backslash), name.Substring(backslash + 1) };
+            }
+
+            var at = name.LastIndexOf('@');
+            return at >= 0 ? new[] { name.Substring(at + 1), name.Substring(0, at) } : new[] { name };
+        }
+
         public static DirectoryUser FindUser(DirectoryDomain domain, string accountName)
         {
             return domain?.Users.FirstOrDefault(u => string.Equals(u.AccountName, accountName, StringComparison.OrdinalIgnoreCase));

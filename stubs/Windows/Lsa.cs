@@ -33,10 +33,9 @@ namespace Windows
             var userName = parts.ElementAtOrDefault(1) ?? string.Empty;
 
             var directory = ActiveDirectory.Load();
-            var separator = userName.IndexOf('\\');
-            var at = userName.LastIndexOf('@');
-            var domain = ActiveDirectory.FindDomain(directory, separator >= 0 ? userName.Substring(0, separator) : at >= 0 ? userName.Substring(at + 1) : null);
-            var user = ActiveDirectory.FindUser(domain, separator >= 0 ? userName.Substring(separator + 1) : at >= 0 ? userName.Substring(0, at) : userName);
+            var names = ActiveDirectory.SplitName(userName);
+            var domain = ActiveDirectory.FindDomain(directory, names.Length == 2 ? names[0] : null);
+            var user = ActiveDirectory.FindUser(domain, names.Last());
 
             if (user == null || user.Password != parts.ElementAtOrDefault(2))
             {
