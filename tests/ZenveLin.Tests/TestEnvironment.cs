@@ -24,7 +24,6 @@ namespace ZenveLin.Tests
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Directory.CreateDirectory(DataFolder);
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(Root, true);
 
             // Windows' password provider, creatable through COM activation; this also loads the
             // ole32 stand-in, which CredentialProvider needs.
