@@ -123,8 +123,6 @@ namespace Windows
         private IntPtr events;
         private IntPtr userArray;
 
-        public int Scenario { get; private set; }
-
         /// <summary>
         /// Makes the provider creatable through COM activation; also loads the ole32 stand-in.
         /// </summary>
@@ -138,7 +136,6 @@ namespace Windows
                 case CPUS_UNLOCK_WORKSTATION:
                 case CPUS_CHANGE_PASSWORD:
                 case CPUS_CREDUI:
-                    Scenario = cpus;
                     credential = new PasswordCredential(cpus);
                     return S_OK;
                 default:
