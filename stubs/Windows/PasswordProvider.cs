@@ -145,28 +145,9 @@ namespace Windows
 
         public int SetSerialization(IntPtr pcpcs) => E_NOTIMPL;
 
-        public int Advise(IntPtr pcpe, ulong upAdviseContext)
-        {
-            UnAdvise();
-            events = pcpe;
-            if (events != IntPtr.Zero)
-            {
-                Marshal.AddRef(events);
-            }
+        public int Advise(IntPtr pcpe, ulong upAdviseContext) => Keep(ref events, pcpe);
 
-            return S_OK;
-        }
-
-        public int UnAdvise()
-        {
-            if (events != IntPtr.Zero)
-            {
-                Marshal.Release(events);
-                events = IntPtr.Zero;
-            }
-
-            return S_OK;
-        }
+        public int UnAdvise() => Keep(ref events, IntPtr.Zero);
 
         public int GetFieldDescriptorCount(IntPtr pdwCount)
         {
@@ -214,26 +195,31 @@ namespace Windows
             return S_OK;
         }
 
-        public int SetUserArray(IntPtr users)
-        {
-            if (userArray != IntPtr.Zero)
-            {
-                Marshal.Release(userArray);
-            }
-
-            userArray = users;
-            if (userArray != IntPtr.Zero)
-            {
-                Marshal.AddRef(userArray);
-            }
-
-            return S_OK;
-        }
+        public int SetUserArray(IntPtr users) => Keep(ref userArray, users);
 
         /// <summary>
         /// The user array LogonUI handed over, or zero.
         /// </summary>
         public IntPtr UserArray => userArray;
+
+        /// <summary>
+        /// Keeps a reference to pointer (zero: none) in slot, releasing the one kept before.
+        /// </summary>
+        internal static int Keep(ref IntPtr slot, IntPtr pointer)
+        {
+            if (slot != IntPtr.Zero)
+            {
+                Marshal.Release(slot);
+            }
+
+            slot = pointer;
+            if (slot != IntPtr.Zero)
+            {
+                Marshal.AddRef(slot);
+            }
+
+            return S_OK;
+        }
     }
 
     [ComVisible(true)]
@@ -259,28 +245,9 @@ namespace Windows
 
         private bool ChangingPassword => scenario == PasswordProvider.CPUS_CHANGE_PASSWORD;
 
-        public int Advise(IntPtr pcpce)
-        {
-            UnAdvise();
-            events = pcpce;
-            if (events != IntPtr.Zero)
-            {
-                Marshal.AddRef(events);
-            }
+        public int Advise(IntPtr pcpce) => PasswordProvider.Keep(ref events, pcpce);
 
-            return PasswordProvider.S_OK;
-        }
-
-        public int UnAdvise()
-        {
-            if (events != IntPtr.Zero)
-            {
-                Marshal.Release(events);
-                events = IntPtr.Zero;
-            }
-
-            return PasswordProvider.S_OK;
-        }
+        public int UnAdvise() => PasswordProvider.Keep(ref events, IntPtr.Zero);
 
         public int SetSelected(IntPtr pbAutoLogon)
         {
