@@ -64,13 +64,19 @@ typedef struct Unknown { void **lpVtbl; } Unknown;
 typedef struct Proxy { void **lpVtbl; Unknown *inner; uint32_t refs; } Proxy;
 
 #define PROXY_SLOTS 32
-#if !defined(__x86_64__)
-#error "the proxy's forwarding slots are written for x86-64"
-#endif
+#if defined(__x86_64__)
 #define FORWARD(i) \
     __asm__(".text\n.globl proxy_slot" #i "\n.hidden proxy_slot" #i "\nproxy_slot" #i ":\n" \
             "    mov 8(%rdi), %rdi\n    mov (%rdi), %rax\n    jmp *(8*" #i ")(%rax)\n"); \
     void proxy_slot##i(void);
+#elif defined(__aarch64__)
+#define FORWARD(i) \
+    __asm__(".text\n.globl proxy_slot" #i "\n.hidden proxy_slot" #i "\nproxy_slot" #i ":\n" \
+            "    ldr x0, [x0, #8]\n    ldr x16, [x0]\n    ldr x16, [x16, #(8*" #i ")]\n    br x16\n"); \
+    void proxy_slot##i(void);
+#else
+#error "the proxy's forwarding slots are written for x86-64 and arm64 (aarch64)"
+#endif
 #define FORWARD8(a, b, c, d, e, f, g, h) FORWARD(a) FORWARD(b) FORWARD(c) FORWARD(d) FORWARD(e) FORWARD(f) FORWARD(g) FORWARD(h)
 FORWARD(3) FORWARD(4) FORWARD(5) FORWARD(6) FORWARD(7)
 FORWARD8(8, 9, 10, 11, 12, 13, 14, 15)
