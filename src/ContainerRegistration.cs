@@ -197,8 +197,10 @@ namespace ZenveLin
                         try
                         {
                             // Unsubscribed before stateProvider is cleared, so a later reload
-                            // cannot call HandleSettingsReloaded with a null state service.
-                            globalRepository.SettingsReloaded -= HandleSettingsReloaded;
+                            // cannot call HandleSettingsReloaded with a null state service. It
+                            // is null when startup failed before the cache watcher was set up.
+                            if (globalRepository != null)
+                                globalRepository.SettingsReloaded -= HandleSettingsReloaded;
                             globalRepository = null;
                             stateProvider = null;
 

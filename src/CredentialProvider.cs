@@ -147,7 +147,10 @@ namespace ZenveLin
 				if (pcpe != null)
 				{
 					// GetIUnknownForObject adds a COM reference. UnAdvise releases it and clears
-					// both fields.
+					// both fields; one left by an earlier Advise is released here first.
+					if (this.eventsPtr != IntPtr.Zero)
+						Marshal.Release(this.eventsPtr);
+
 					this.events = pcpe;
 
 					this.eventsPtr = Marshal.GetIUnknownForObject(pcpe);
@@ -205,8 +208,13 @@ namespace ZenveLin
 			// this method requires an out parameter - allow for failover with wrapped
 			var wrappedArgs = new RefWRapper<uint>(pdwCount);
 
+			int result;
 			if (!this.EnsureInitialized())
-				return this.systemProvider != null ? HandleFailOver(() => this.GetFieldDescriptorCount(wrappedArgs)) : HResultFailure;
+			{
+				result = this.systemProvider != null ? HandleFailOver(() => this.GetFieldDescriptorCount(wrappedArgs)) : HResultFailure;
+				pdwCount = wrappedArgs.Value;
+				return result;
+			}
 
 			try
 			{
@@ -214,7 +222,9 @@ namespace ZenveLin
 			}
 			catch(Exception e)
 			{
-				return HandleFailOver(e, () => this.GetFieldDescriptorCount(wrappedArgs));
+				result = HandleFailOver(e, () => this.GetFieldDescriptorCount(wrappedArgs));
+				pdwCount = wrappedArgs.Value;
+				return result;
 			}
 		}
 
@@ -244,8 +254,13 @@ namespace ZenveLin
 			// this method requires an 3 out parameter - allow for failover with wrapped
 			var wrappedArgs = new RefWRapper<uint, uint, int>(pdwCount, pdwDefault, pbAutoLogonWithDefault);
 
+			int result;
 			if (!this.EnsureInitialized())
-				return this.systemProvider != null ? HandleFailOver(() => this.GetCredentialCount(wrappedArgs)) : HResultFailure;
+			{
+				result = this.systemProvider != null ? HandleFailOver(() => this.GetCredentialCount(wrappedArgs)) : HResultFailure;
+				(pdwCount, pdwDefault, pbAutoLogonWithDefault) = (wrappedArgs.Value0, wrappedArgs.Value1, wrappedArgs.Value2);
+				return result;
+			}
 
 			try
 			{
@@ -253,7 +268,9 @@ namespace ZenveLin
 			}
 			catch(Exception e)
 			{
-                return HandleFailOver(e, () => this.GetCredentialCount(wrappedArgs));
+                result = HandleFailOver(e, () => this.GetCredentialCount(wrappedArgs));
+				(pdwCount, pdwDefault, pbAutoLogonWithDefault) = (wrappedArgs.Value0, wrappedArgs.Value1, wrappedArgs.Value2);
+				return result;
 			}
 		}
 
@@ -264,8 +281,13 @@ namespace ZenveLin
 			// this method requires an out parameter - allow for failover with wrapped
 			var wrappedArgs = new RefWRapper<uint, ICredentialProviderCredential>(dwIndex, ppcpc);
 
+			int result;
 			if (!this.EnsureInitialized())
-				return this.systemProvider != null ? HandleFailOver(() => this.GetCredentialAt(wrappedArgs)) : HResultFailure;
+			{
+				result = this.systemProvider != null ? HandleFailOver(() => this.GetCredentialAt(wrappedArgs)) : HResultFailure;
+				ppcpc = wrappedArgs.Value1;
+				return result;
+			}
 
 			try
 			{
@@ -281,7 +303,9 @@ namespace ZenveLin
 			}
 			catch(Exception e)
 			{
-                return HandleFailOver(e, () => this.GetCredentialAt(wrappedArgs));
+                result = HandleFailOver(e, () => this.GetCredentialAt(wrappedArgs));
+				ppcpc = wrappedArgs.Value1;
+				return result;
 			}
 		}
 
@@ -400,8 +424,9 @@ namespace ZenveLin
 				}
 
 				// This is false when DoInitialize threw or could not create the inner provider.
-				// Callers then take the failover path.
-				return this.initialized;
+				// Callers then take the failover path, whose retry passes here once the system
+				// provider exists.
+				return this.initialized || this.failedOver && this.systemProvider != null;
 			}
 		}
 

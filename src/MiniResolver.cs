@@ -36,6 +36,7 @@ using GarsaviaSharedCode.Concrete.WebComms;
 using GarsaviaSharedCode.Models;
 using GarsaviaSharedCode.Models.ActiveDirectory;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -203,8 +204,9 @@ namespace ZenveLin
 
 
                     // Per-call objects, such as credentials, filters and API clients, are not held
-                    // by any property. They are disposed here, after the singletons.
-                    foreach (var dep in MiscDependencies)
+                    // by any property. They are disposed here, after the singletons. The copy lets
+                    // other threads go on adding theirs.
+                    foreach (var dep in MiscDependencies.ToArray())
                     {
                         if (dep != null)
                         {
@@ -251,11 +253,11 @@ namespace ZenveLin
         {
             Task.Run(() =>
             {
-                var localCacheInvalidator = DataCacheItemInvalidator;
-                localCacheInvalidator.Initialize();
                 // NOTE: we must not allow an exception to leak at all from here
                 try
                 {
+                    var localCacheInvalidator = DataCacheItemInvalidator;
+                    localCacheInvalidator.Initialize();
                     // Invalidates the cached global-settings container so that the next settings
                     // read goes to the directory instead of the local cache.
                     var evsdn = AdContainerId
@@ -450,8 +452,14 @@ namespace ZenveLin
             get
             {
                 lock (syncObj)
+                {
+                    // The notifier's getter hands it this logger and so comes back here; made
+                    // first, it lets that inner call build the only logger, builder and file
+                    // operations.
+                    var securityProblemNotifier = SecurityProblemNotifier;
                     if (instance_LoggerService == null)
                         instance_LoggerService = new LoggerService(NLogConfigurationBuilder);
+                }
                 return instance_LoggerService;
             }
             set => Cleanup(ref instance_LoggerService);
@@ -1093,7 +1101,7 @@ namespace ZenveLin
         /// Objects created per call, which no singleton property holds. They stay referenced until
         /// Unload disposes them and clears the list.
         /// </summary>
-        private static readonly List<Object> MiscDependencies = new List<Object>();
+        private static readonly ArrayList MiscDependencies = ArrayList.Synchronized(new ArrayList());
         #endregion
     }
 }

@@ -40,6 +40,7 @@ namespace ZenveLin.Concrete
             {
                 // Now outCredSize should contain the minimum buffer size required by the API.
                 // Reallocate the buffer and pack again.
+                Marshal.FreeCoTaskMem(inCredBuffer);
                 inCredBuffer = Marshal.AllocCoTaskMem(outCredSize);
 
                 // the input buffer is ready now. Call the Win32 API again.
@@ -61,6 +62,7 @@ namespace ZenveLin.Concrete
                     }
                 }
             }
+            Marshal.FreeCoTaskMem(inCredBuffer);
             throw new Exception("Failed to pack user credentials for LSA.");
         }
 
@@ -104,10 +106,12 @@ namespace ZenveLin.Concrete
                         && Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER && protectedPasswordCharSize > 0)
                     {
                         protectionType = 0;
-                        protectedPasswordPtr = Marshal.AllocCoTaskMem(protectedPasswordCharSize);
+                        // The size comes back in characters; the buffer is UTF-16.
+                        protectedPasswordPtr = Marshal.AllocCoTaskMem(protectedPasswordCharSize * 2);
                         if (Advapi32Externals.CredProtect(false, password, password.Length + 1, protectedPasswordPtr, ref protectedPasswordCharSize, ref protectionType))
                         {
                             protectedPassword = Marshal.PtrToStringUni(protectedPasswordPtr) ?? string.Empty;
+                            Marshal.ZeroFreeCoTaskMemUnicode(protectedPasswordPtr);
                             // A successful call may still return the same text, so it is only
                             // logged and not treated as an error.
                             if (!string.IsNullOrWhiteSpace(protectedPassword) && !string.Equals(password, protectedPassword))
@@ -121,6 +125,7 @@ namespace ZenveLin.Concrete
                         }
                         else
                         {
+                            Marshal.FreeCoTaskMem(protectedPasswordPtr);
                             throw new Exception("Failed to protect password for packing (1).");
                         }
                     }
@@ -193,6 +198,8 @@ namespace ZenveLin.Concrete
                     cpcs.clsidCredentialProvider = Guid.Parse("C6522CF0-8F6E-4E5A-BC65-9D3B7E8390C2");
                     return cpcs;
                 }
+
+                Marshal.FreeCoTaskMem(inCredBuffer);
             }
             throw new Exception("Failed to pack user credentials for unlock by LSA.");
         }

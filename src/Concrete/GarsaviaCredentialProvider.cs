@@ -188,7 +188,7 @@ namespace ZenveLin.Concrete
                 {
                     loggerService.Debug(LogEventCategory.Unknown, LogEventFunctionalArea.ProcessFlow,
                         $"Returning Garsavia tile image field descriptor {dwIndex}");
-                    IntPtr desc = Marshal.AllocHGlobal(Marshal.SizeOf(tileImageDescriptor));
+                    IntPtr desc = Marshal.AllocCoTaskMem(Marshal.SizeOf(tileImageDescriptor));
                     Marshal.StructureToPtr(tileImageDescriptor, desc, false);
 
                     Marshal.StructureToPtr(desc, ppcpfd, false);
@@ -199,7 +199,7 @@ namespace ZenveLin.Concrete
                 {
                     loggerService.Debug(LogEventCategory.Unknown, LogEventFunctionalArea.ProcessFlow,
                         $"Returning Garsavia tile identifier field descriptor {dwIndex}");
-                    IntPtr desc = Marshal.AllocHGlobal(Marshal.SizeOf(tileLabelDescriptor));
+                    IntPtr desc = Marshal.AllocCoTaskMem(Marshal.SizeOf(tileLabelDescriptor));
                     Marshal.StructureToPtr(tileLabelDescriptor, desc, false);
 
                     Marshal.StructureToPtr(desc, ppcpfd, false);
@@ -210,7 +210,7 @@ namespace ZenveLin.Concrete
                 {
                     loggerService.Debug(LogEventCategory.Unknown, LogEventFunctionalArea.ProcessFlow,
                         $"Returning Garsavia policy text field descriptor {dwIndex}");
-                    IntPtr desc = Marshal.AllocHGlobal(Marshal.SizeOf(policyTextFieldDescriptor));
+                    IntPtr desc = Marshal.AllocCoTaskMem(Marshal.SizeOf(policyTextFieldDescriptor));
                     Marshal.StructureToPtr(policyTextFieldDescriptor, desc, false);
 
                     Marshal.StructureToPtr(desc, ppcpfd, false);
@@ -444,7 +444,8 @@ namespace ZenveLin.Concrete
                         {
                             var cpfd = (_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR) Marshal.PtrToStructure(ppcpfdPtr, typeof(_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR));
                             FoundFieldDescriptor(cpfd);
-                            Marshal.FreeHGlobal(ppcpfdPtr);
+                            Marshal.DestroyStructure(ppcpfdPtr, typeof(_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR));
+                            Marshal.FreeCoTaskMem(ppcpfdPtr);
                         }
                     }
                 }
