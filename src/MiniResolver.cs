@@ -37,7 +37,6 @@ using GarsaviaSharedCode.Models;
 using GarsaviaSharedCode.Models.ActiveDirectory;
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
