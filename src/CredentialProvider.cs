@@ -119,7 +119,7 @@ namespace ZenveLin
 		public int SetSerialization(ref _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs)
 		{
 			// this method requires a ref parameter - allow for failover with wrapped
-			var wrappedArgs = new RefWRapper<_CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION>(pcpcs);
+			var wrappedArgs = new RefWrapper<_CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION>(pcpcs);
 
 			if (!this.EnsureInitialized())
 				return this.systemProvider != null ? HandleFailOver(() => this.SetSerialization(wrappedArgs)) : HResultFailure;
@@ -206,7 +206,7 @@ namespace ZenveLin
 			pdwCount = default(uint);
 
 			// this method requires an out parameter - allow for failover with wrapped
-			var wrappedArgs = new RefWRapper<uint>(pdwCount);
+			var wrappedArgs = new RefWrapper<uint>(pdwCount);
 
 			int result;
 			if (!this.EnsureInitialized())
@@ -252,7 +252,7 @@ namespace ZenveLin
 			pbAutoLogonWithDefault = default(int);
 
 			// this method requires an 3 out parameter - allow for failover with wrapped
-			var wrappedArgs = new RefWRapper<uint, uint, int>(pdwCount, pdwDefault, pbAutoLogonWithDefault);
+			var wrappedArgs = new RefWrapper<uint, uint, int>(pdwCount, pdwDefault, pbAutoLogonWithDefault);
 
 			int result;
 			if (!this.EnsureInitialized())
@@ -279,7 +279,7 @@ namespace ZenveLin
 			ppcpc = null;
 
 			// this method requires an out parameter - allow for failover with wrapped
-			var wrappedArgs = new RefWRapper<uint, ICredentialProviderCredential>(dwIndex, ppcpc);
+			var wrappedArgs = new RefWrapper<uint, ICredentialProviderCredential>(dwIndex, ppcpc);
 
 			int result;
 			if (!this.EnsureInitialized())
@@ -573,13 +573,13 @@ namespace ZenveLin
             }
         }
 
-		private int SetSerialization(RefWRapper<_CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION> wrappedArgs) => this.SetSerialization(ref wrappedArgs.Value);
+		private int SetSerialization(RefWrapper<_CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION> wrappedArgs) => this.SetSerialization(ref wrappedArgs.Value);
 
-		private int GetFieldDescriptorCount(RefWRapper<uint> wrappedArgs) => this.GetFieldDescriptorCount(out wrappedArgs.Value);
+		private int GetFieldDescriptorCount(RefWrapper<uint> wrappedArgs) => this.GetFieldDescriptorCount(out wrappedArgs.Value);
 
-		private int GetCredentialCount(RefWRapper<uint, uint, int> wrappedArgs) => this.GetCredentialCount(out wrappedArgs.Value0, out wrappedArgs.Value1, out wrappedArgs.Value2);
+		private int GetCredentialCount(RefWrapper<uint, uint, int> wrappedArgs) => this.GetCredentialCount(out wrappedArgs.Value0, out wrappedArgs.Value1, out wrappedArgs.Value2);
 
-		private int GetCredentialAt(RefWRapper<uint, ICredentialProviderCredential> wrappedArgs) => this.GetCredentialAt(wrappedArgs.Value0, out wrappedArgs.Value1);
+		private int GetCredentialAt(RefWrapper<uint, ICredentialProviderCredential> wrappedArgs) => this.GetCredentialAt(wrappedArgs.Value0, out wrappedArgs.Value1);
 
 		/// <summary>
 		/// Already failed over: returns failedOverResult without retrying. Otherwise the exception,

@@ -15,35 +15,35 @@ namespace ZenveLin.Models
     }
 
     [ComVisible(false)]
-    public class RefWRapper<T>
+    public class RefWrapper<T>
     {
         public T Value;
 
-        public RefWRapper(T value)
+        public RefWrapper(T value)
         {
             Value = value;
         }
     }
 
-    public class RefWRapper<T0, T1>
+    public class RefWrapper<T0, T1>
     {
         public T0 Value0;
         public T1 Value1;
 
-        public RefWRapper(T0 value0, T1 value1)
+        public RefWrapper(T0 value0, T1 value1)
         {
             Value0 = value0;
             Value1 = value1;
         }
     }
 
-    public class RefWRapper<T0, T1, T2>
+    public class RefWrapper<T0, T1, T2>
     {
         public T0 Value0;
         public T1 Value1;
         public T2 Value2;
 
-        public RefWRapper(T0 value0, T1 value1, T2 value2)
+        public RefWrapper(T0 value0, T1 value1, T2 value2)
         {
             Value0 = value0;
             Value1 = value1;
