@@ -56,10 +56,8 @@ namespace ZenveLin.Concrete
         public ReportStatusResult ReportStatus(int ntsStatus, int ntsSubstatus, string userSid, string specifiedUsername, int innerProviderResult, StatusIconKind innerProviderIconKind, string innerProviderStatusText)
         {
             var retVal = new ReportStatusResult();
-            var innerStatusText = innerProviderStatusText;
-            var innerIconKind = innerProviderIconKind;
 
-            this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, $"{GetType().Name}.ReportStatus IN: Status - 0x{ntsStatus:X}, SubStatus - 0x{ntsSubstatus:X} | \"{innerStatusText}\" - {Enum.GetName(typeof(StatusIconKind), innerIconKind)}");
+            this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, $"{GetType().Name}.ReportStatus IN: Status - 0x{ntsStatus:X}, SubStatus - 0x{ntsSubstatus:X} | \"{innerProviderStatusText}\" - {Enum.GetName(typeof(StatusIconKind), innerProviderIconKind)}");
 
             if (ntsStatus != 0 && ntsStatus != StatusPasswordMustChange && ntsStatus != StatusAccountRestriction)
             {
@@ -71,11 +69,11 @@ namespace ZenveLin.Concrete
                         // A name with a domain part uses that domain, converting a short name
                         // without a dot to its DNS name; a bare name falls back to the current
                         // domain.
-                        var x = this.principalIdentifier.SplitFqun(specifiedUsername);
-                        if (x.Length == 2)
+                        var parts = this.principalIdentifier.SplitFqun(specifiedUsername);
+                        if (parts.Length == 2)
                         {
-                            domainName = x[0];
-                            username = x[1];
+                            domainName = parts[0];
+                            username = parts[1];
 
                             if (!domainName.Contains("."))
                             {
@@ -93,9 +91,9 @@ namespace ZenveLin.Concrete
                         // Unlike the username path, this assumes SplitFqun yields two parts; fewer
                         // throws and ends in the catch's stock-text fallback.
                         var fqun = this.principalIdentifier.GetFqunFromSid(userSid);
-                        var x = this.principalIdentifier.SplitFqun(fqun);
-                        domainName = x[0];
-                        username = x[1];
+                        var parts = this.principalIdentifier.SplitFqun(fqun);
+                        domainName = parts[0];
+                        username = parts[1];
                     }
                     else
                         throw new Exception("Cannot identify user");
@@ -105,8 +103,8 @@ namespace ZenveLin.Concrete
                     if (string.Equals(domainName, Environment.MachineName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, "Cannot provide reason for local user, reverting to stock message");
-                        retVal.IconKind = innerIconKind;
-                        retVal.Text = innerStatusText;
+                        retVal.IconKind = innerProviderIconKind;
+                        retVal.Text = innerProviderStatusText;
                     }
                     else
                     {
@@ -128,23 +126,23 @@ namespace ZenveLin.Concrete
                         else
                         {
                             this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, "No rejection reason or policy found, reverting to stock message");
-                            retVal.IconKind = innerIconKind;
-                            retVal.Text = innerStatusText;
+                            retVal.IconKind = innerProviderIconKind;
+                            retVal.Text = innerProviderStatusText;
                         }
                     }
                 }
                 catch (Exception exc)
                 {
                     this.loggerService.Critical(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, exc, $"Failed to build password change rejection text: {exc.Message}");
-                    retVal.IconKind = innerIconKind;
-                    retVal.Text = innerStatusText;
+                    retVal.IconKind = innerProviderIconKind;
+                    retVal.Text = innerProviderStatusText;
                 }
             }
             else
             {
                 this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, "Status code ignored, using stock text.");
-                retVal.IconKind = innerIconKind;
-                retVal.Text = innerStatusText;
+                retVal.IconKind = innerProviderIconKind;
+                retVal.Text = innerProviderStatusText;
             }
             this.loggerService.Debug(LogEventCategory.Credentials, LogEventFunctionalArea.Policy, $"{GetType().Name}.ReportStatus OUT: \"{retVal.Text}\" - {Enum.GetName(typeof(StatusIconKind), retVal.IconKind)}");
 
@@ -162,17 +160,17 @@ namespace ZenveLin.Concrete
             {
                 // A copy is taken because the input dictionary is read-only; the root attributes
                 // object itself is still modified in place.
-                var tmp = reasons.ToDictionary(kp => kp.Key, kp => kp.Value);
-                if ((tmp[PasswordRejectionReason.RootMatch] is NonExactMatchAttributes rootMatch) && (tmp[PasswordRejectionReason.FuzzyMatch] is NonExactMatchAttributes fuzzyMatch))
+                var merged = reasons.ToDictionary(kp => kp.Key, kp => kp.Value);
+                if ((merged[PasswordRejectionReason.RootMatch] is NonExactMatchAttributes rootMatch) && (merged[PasswordRejectionReason.FuzzyMatch] is NonExactMatchAttributes fuzzyMatch))
                 {
                     var newAttribs = rootMatch.MatchedVariants.ToList();
                     newAttribs.AddRange(fuzzyMatch.MatchedVariants);
 
                     rootMatch.MatchedVariants = newAttribs.Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
 
-                    tmp.Remove(PasswordRejectionReason.FuzzyMatch);
+                    merged.Remove(PasswordRejectionReason.FuzzyMatch);
 
-                    return tmp.ToArray();
+                    return merged.ToArray();
                 }
             }
 
@@ -197,7 +195,7 @@ namespace ZenveLin.Concrete
                     return string.IsNullOrWhiteSpace(variants) ? text : $"{text}: {variants}";
                 case PasswordRejectionReason.Dictionary:
                     text = "Contains one or more terms your administrators have blocked";
-                    var terms = TryGeMatchedDictionaryTerms(attribs);
+                    var terms = TryGetMatchedDictionaryTerms(attribs);
                     return string.IsNullOrWhiteSpace(terms) ? text : $"{text}: {terms}";
                 case PasswordRejectionReason.SimilarToCurrentPassword:
                     return "Is too similar to your current password";
@@ -244,7 +242,7 @@ namespace ZenveLin.Concrete
             return string.Empty;
         }
 
-        private static string TryGeMatchedDictionaryTerms(MatchAttributesBase attribs)
+        private static string TryGetMatchedDictionaryTerms(MatchAttributesBase attribs)
         {
             if (attribs != null)
             {
