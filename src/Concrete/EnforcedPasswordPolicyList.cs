@@ -118,9 +118,7 @@ namespace ZenveLin.Concrete
 				lines.AddRange(submitOnlyLines);
 			}
 
-			var ret = string.Join(Environment.NewLine, lines);
-
-			return ret;
+			return string.Join(Environment.NewLine, lines);
 		}
 
 		public IEnumerator<EnforcedPasswordPolicyItem> GetEnumerator()
@@ -277,14 +275,14 @@ namespace ZenveLin.Concrete
 
 			if (data.WindowsPolicy.ComplexityRequirementsEnabled)
 			{
-				items.Add(new EnforcedPasswordPolicyItem($"not be similar to your name", CompromiseDetectionMethod.AccountDisplayNameSimilarity, false, WindowsComplexityDisplayNameSimilarityEvaluator));
-				items.Add(new EnforcedPasswordPolicyItem($"not contain your login name", CompromiseDetectionMethod.AccountUsernameSimilarity, false, WindowsComplexityDisplayNameSimilarityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem($"not be similar to your name", CompromiseDetectionMethod.AccountDisplayNameSimilarity, false, WindowsComplexityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem($"not contain your login name", CompromiseDetectionMethod.AccountUsernameSimilarity, false, WindowsComplexityEvaluator));
 				// The leading newline starts a sub-list, and the next three items render as its
 				// remaining entries. All four are evaluated separately.
-				items.Add(new EnforcedPasswordPolicyItem($"{Environment.NewLine}contain at least 3 of the following:{Environment.NewLine}[[SYM]]an uppercase character", CompromiseDetectionMethod.RequireAtLeastOneUppercase, false, WindowsComplexityDisplayNameSimilarityEvaluator));
-				items.Add(new EnforcedPasswordPolicyItem("a lowercase character", CompromiseDetectionMethod.RequireAtLeastOneLowercase, false, WindowsComplexityDisplayNameSimilarityEvaluator));
-				items.Add(new EnforcedPasswordPolicyItem("a numeric character", CompromiseDetectionMethod.RequireAtLeastOneNumeric, false, WindowsComplexityDisplayNameSimilarityEvaluator));
-				items.Add(new EnforcedPasswordPolicyItem("a special character", CompromiseDetectionMethod.RequireAtLeastOneSymbol, false, WindowsComplexityDisplayNameSimilarityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem($"{Environment.NewLine}contain at least 3 of the following:{Environment.NewLine}[[SYM]]an uppercase character", CompromiseDetectionMethod.RequireAtLeastOneUppercase, false, WindowsComplexityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem("a lowercase character", CompromiseDetectionMethod.RequireAtLeastOneLowercase, false, WindowsComplexityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem("a numeric character", CompromiseDetectionMethod.RequireAtLeastOneNumeric, false, WindowsComplexityEvaluator));
+				items.Add(new EnforcedPasswordPolicyItem("a special character", CompromiseDetectionMethod.RequireAtLeastOneSymbol, false, WindowsComplexityEvaluator));
 			}
 		}
 
@@ -293,7 +291,7 @@ namespace ZenveLin.Concrete
 		/// check result means failure. One delegate serves every Windows rule by switching on the
 		/// item's detection method. Unlisted methods are never reported as broken.
 		/// </summary>
-		private bool WindowsComplexityDisplayNameSimilarityEvaluator(string newPassword, IReadOnlyList<CheckPasswordResult> checkResults, CompromiseDetectionMethod detectionMethod)
+		private bool WindowsComplexityEvaluator(string newPassword, IReadOnlyList<CheckPasswordResult> checkResults, CompromiseDetectionMethod detectionMethod)
 		{
 			switch (detectionMethod)
 			{
@@ -360,7 +358,7 @@ namespace ZenveLin.Concrete
 			if (enforceMinPasswordLength > 0)
 			{
 				items.Add(new EnforcedPasswordPolicyItem($"contain at least {enforceMinPasswordLength} characters", CompromiseDetectionMethod.MinimumPasswordLength,
-					false, useWindowsComplexityEvaluator ? WindowsComplexityDisplayNameSimilarityEvaluator : (Func<string, IReadOnlyList<CheckPasswordResult>, CompromiseDetectionMethod, bool>)CompromiseDetectionMethodSimpleEvaluator));
+					false, useWindowsComplexityEvaluator ? WindowsComplexityEvaluator : CompromiseDetectionMethodSimpleEvaluator));
 			}
 		}
 

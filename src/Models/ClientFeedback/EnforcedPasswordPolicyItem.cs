@@ -66,8 +66,7 @@ namespace ZenveLin.Models.ClientFeedback
         {
             // The evaluator returns true when the policy is violated, so its result is inverted;
             // an empty password or a missing evaluator leaves IsMet null.
-            bool? result = !(string.IsNullOrEmpty(newPassword) ? null : this.evaluatorFunc?.Invoke(newPassword, checkResults, this.DetectionMethod)); // we show not met icon if evaluator returns true
-            this.IsMet = result;
+            this.IsMet = !(string.IsNullOrEmpty(newPassword) ? null : this.evaluatorFunc?.Invoke(newPassword, checkResults, this.DetectionMethod)); // we show not met icon if evaluator returns true
             this.CheckActive = false;
         }
 
