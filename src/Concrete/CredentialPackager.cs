@@ -57,7 +57,7 @@ namespace ZenveLin.Concrete
                         cpcs.ulAuthenticationPackage = authPackage;
                         cpcs.rgbSerialization = inCredBuffer;
                         cpcs.cbSerialization = (uint)outCredSize;
-                        cpcs.clsidCredentialProvider = Guid.Parse("C6522CF0-8F6E-4E5A-BC65-9D3B7E8390C2");
+                        cpcs.clsidCredentialProvider = ComConstants.GarsaviaCredentialProviderClsid;
                         return cpcs;
                     }
                 }
@@ -195,7 +195,7 @@ namespace ZenveLin.Concrete
                     cpcs.ulAuthenticationPackage = authPackage;
                     cpcs.rgbSerialization = inCredBuffer;
                     cpcs.cbSerialization = (uint)outCredSize;
-                    cpcs.clsidCredentialProvider = Guid.Parse("C6522CF0-8F6E-4E5A-BC65-9D3B7E8390C2");
+                    cpcs.clsidCredentialProvider = ComConstants.GarsaviaCredentialProviderClsid;
                     return cpcs;
                 }
 
