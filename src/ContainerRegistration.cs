@@ -262,9 +262,9 @@ namespace ZenveLin
 
             // Multi-process log files are configured because more than one process can write to
             // the same logs.
-            logger.Configure(ia =>
+            logger.Configure(builder =>
             {
-                ia
+                builder
                     .UseAsyncLogging()
                     .UseMultiProcessLogFiles()
                     .ConfigureTextDebugLog()

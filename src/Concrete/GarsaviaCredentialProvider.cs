@@ -314,9 +314,7 @@ namespace ZenveLin.Concrete
 
             try
             {
-                var spua = innerProvider as ICredentialProviderSetUserArray;
-
-                return spua?.SetUserArray(users) ?? ComConstants.E_NOTIMPL;
+                return (innerProvider as ICredentialProviderSetUserArray)?.SetUserArray(users) ?? ComConstants.E_NOTIMPL;
             }
             finally
             {
