@@ -143,10 +143,10 @@ namespace ZenveLin
         public static IGarsaviaCredentialProvider ResolveIGarsaviaCredentialProvider(ICredentialProvider wrappedProvider,
             Guid wrappedProviderGuid)
         {
-            var ecpcf = new GarsaviaCredentialProviderCredentialFactory(GetGarsaviaCredentialProviderCredential);
-            MiscDependencies.Add(ecpcf);
+            var credentialFactory = new GarsaviaCredentialProviderCredentialFactory(GetGarsaviaCredentialProviderCredential);
+            MiscDependencies.Add(credentialFactory);
 
-            var dependency = new GarsaviaCredentialProvider(ecpcf, LoggerService, wrappedProvider, wrappedProviderGuid,
+            var dependency = new GarsaviaCredentialProvider(credentialFactory, LoggerService, wrappedProvider, wrappedProviderGuid,
                 CredentialProviderTestingHelper);
             MiscDependencies.Add(dependency);
             return dependency;
@@ -186,20 +186,20 @@ namespace ZenveLin
                     finalized = true;
 
                     // release all fields, thereby releasing all references
-                    var svr = typeof(MiniResolver);
+                    var resolverType = typeof(MiniResolver);
                     // Finds every non-public static property of this class, meaning the singleton
                     // accessors below. Their setters ignore the value passed in and dispose and
                     // null their backing field. Setting each one to null is therefore the disposal
                     // step. A new singleton property is covered automatically only if its setter
                     // calls Cleanup.
-                    var autoPropertiesBackingFields = svr.GetProperties(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetProperty).ToArray();
-                    foreach (var field in autoPropertiesBackingFields)
+                    var singletonProperties = resolverType.GetProperties(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetProperty).ToArray();
+                    foreach (var property in singletonProperties)
                     {
                         // This calls the property setter, not the field. The value passed in is
                         // discarded and Cleanup runs on the backing instance_ field.
-                        field.SetValue(null, null);
+                        property.SetValue(null, null);
                     }
-                    WriteToEventLog($"After dispose and null {autoPropertiesBackingFields.Length} props");
+                    WriteToEventLog($"After dispose and null {singletonProperties.Length} props");
 
 
                     // Per-call objects, such as credentials, filters and API clients, are not held
@@ -236,9 +236,9 @@ namespace ZenveLin
         {
             // Text debug log and Windows event log targets are always configured, then the JSON
             // audit log is added.
-            LoggerService.Configure(ia =>
+            LoggerService.Configure(builder =>
             {
-                ia.ConfigureTextDebugLog().ConfigureWindowsEventLog()
+                builder.ConfigureTextDebugLog().ConfigureWindowsEventLog()
                     // if this is called, JSON auditing is enabled regardless of whether the client telemetry is enabled
                     .ConfigureJsonAuditLog();
             });
@@ -259,10 +259,10 @@ namespace ZenveLin
                     localCacheInvalidator.Initialize();
                     // Invalidates the cached global-settings container so that the next settings
                     // read goes to the directory instead of the local cache.
-                    var evsdn = AdContainerId
+                    var settingsDistinguishedName = AdContainerId
                         .GarsaviaGlobalSettingsVersion(null, 5).DistinguishedName;
                     // this ensures the next retrieval will not be cached
-                    localCacheInvalidator.InvalidateCachedContainerItem(evsdn.ToString());
+                    localCacheInvalidator.InvalidateCachedContainerItem(settingsDistinguishedName.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -960,11 +960,11 @@ namespace ZenveLin
         /// </summary>
         private static IGarsaviaClientApiClient GetGarsaviaClientApiClient()
         {
-            var dep1 = new JsonRestClient(GetWebClient, LoggerService, WebRequestCache);
-            MiscDependencies.Add(dep1);
-            var dep2 = new TestingModeAdjustedValueProvider(ReadOnlySharedSettingsProvider, MachinePersistentSettings, LoggerService);
-            MiscDependencies.Add(dep2);
-            var dependency = new GarsaviaClientApiClient(dep1, ReadonlyCompositeSettingsProvider, dep2, LoggerService);
+            var restClient = new JsonRestClient(GetWebClient, LoggerService, WebRequestCache);
+            MiscDependencies.Add(restClient);
+            var testingModeAdjustedValueProvider = new TestingModeAdjustedValueProvider(ReadOnlySharedSettingsProvider, MachinePersistentSettings, LoggerService);
+            MiscDependencies.Add(testingModeAdjustedValueProvider);
+            var dependency = new GarsaviaClientApiClient(restClient, ReadonlyCompositeSettingsProvider, testingModeAdjustedValueProvider, LoggerService);
             MiscDependencies.Add(dependency);
             return dependency;
         }
@@ -985,21 +985,21 @@ namespace ZenveLin
                 return dependency;
             };
 
-            var dep0 = new EntityFinder(LoggerService, AdDataAccessProvider, getAdAccessIssueReporter);
-            MiscDependencies.Add(dep0);
-            var dep1 = new AdTemporaryStorageProvider(AdDataAccessProvider, UniqueIdGenerator, LoggerService);
-            MiscDependencies.Add(dep1);
-            // The password-policy provider is given dep0 as its finder and dep1 as its temporary
-            // storage. A separate finder, dep3, is created next.
-            var dep2 = new DomainPasswordPolicyProvider(dep0, dep1, LoggerService, AdDataAccessProvider, DataCachingPolicy);
-            MiscDependencies.Add(dep2);
-            var dep3 = new EntityFinder(LoggerService, AdDataAccessProvider, getAdAccessIssueReporter);
-            MiscDependencies.Add(dep3);
-            // The status reporter uses the policy provider dep2 and gets its own API client from
-            // GetGarsaviaClientApiClient.
-            var dep4 = new StatusReporter(LoggerService, GetGarsaviaClientApiClient(), AdDataAccessProvider, PrincipalIdentifier, dep2, ReadOnlySharedSettingsProvider, DomainNameConverter, UserEffectivePolicyIdentifier, getAdAccessIssueReporter);
-            MiscDependencies.Add(dep4);
-            var dependency = new GarsaviaCredentialProviderCredential(credential2, LoggerService, dep4, GetICancellationTokenSource, GetStopwatch, CredentialProviderTestingHelper, ClientLdapHelper);
+            var policyEntityFinder = new EntityFinder(LoggerService, AdDataAccessProvider, getAdAccessIssueReporter);
+            MiscDependencies.Add(policyEntityFinder);
+            var temporaryStorageProvider = new AdTemporaryStorageProvider(AdDataAccessProvider, UniqueIdGenerator, LoggerService);
+            MiscDependencies.Add(temporaryStorageProvider);
+            // The password-policy provider is given its own finder and temporary storage. A
+            // separate finder, entityFinder, is created next.
+            var passwordPolicyProvider = new DomainPasswordPolicyProvider(policyEntityFinder, temporaryStorageProvider, LoggerService, AdDataAccessProvider, DataCachingPolicy);
+            MiscDependencies.Add(passwordPolicyProvider);
+            var entityFinder = new EntityFinder(LoggerService, AdDataAccessProvider, getAdAccessIssueReporter);
+            MiscDependencies.Add(entityFinder);
+            // The status reporter uses the password-policy provider and gets its own API client
+            // from GetGarsaviaClientApiClient.
+            var statusReporter = new StatusReporter(LoggerService, GetGarsaviaClientApiClient(), AdDataAccessProvider, PrincipalIdentifier, passwordPolicyProvider, ReadOnlySharedSettingsProvider, DomainNameConverter, UserEffectivePolicyIdentifier, getAdAccessIssueReporter);
+            MiscDependencies.Add(statusReporter);
+            var dependency = new GarsaviaCredentialProviderCredential(credential2, LoggerService, statusReporter, GetICancellationTokenSource, GetStopwatch, CredentialProviderTestingHelper, ClientLdapHelper);
             MiscDependencies.Add(dependency);
             return dependency;
         }
@@ -1077,8 +1077,7 @@ namespace ZenveLin
             if (dep == null) return;
             try
             {
-                var asDis = dep as IDisposable;
-                asDis?.Dispose();
+                (dep as IDisposable)?.Dispose();
             }
             catch (Exception e)
             {
