@@ -54,10 +54,10 @@ namespace ZenveLin.Concrete
                 // providerClassIds and allowed are read in parallel and must hold at least
                 // providerCount entries. A repeated GUID makes Add throw, and the outer catch then
                 // returns an empty list.
-                var providerInfos = new Dictionary<string, bool>(StringComparer.CurrentCultureIgnoreCase);
+                var allowedByClassId = new Dictionary<string, bool>(StringComparer.CurrentCultureIgnoreCase);
                 for (var i = 0; i < providerCount; i++)
                 {
-                    providerInfos.Add(providerClassIds[i].ToString(), allowed[i]);
+                    allowedByClassId.Add(providerClassIds[i].ToString(), allowed[i]);
                 }
 
                 const string credentialProvidersRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers";
@@ -78,10 +78,10 @@ namespace ZenveLin.Concrete
                         // "a1b2c3d4-0000-0000-0000-000000000001".
                         var classId = guid.ToString();
                         result.ClassId = classId;
-                        result.IncludedAtTimeOfFiltering = providerInfos.TryGetValue(classId, out bool inProviderGroup);
-                        // TryGetValue sets inProviderGroup to the allowed flag for that GUID, or
+                        result.IncludedAtTimeOfFiltering = allowedByClassId.TryGetValue(classId, out bool wasAllowed);
+                        // TryGetValue sets wasAllowed to the allowed flag for that GUID, or
                         // false when the GUID is absent.
-                        result.AllowedAtTimeOfFiltering = result.IncludedAtTimeOfFiltering && inProviderGroup;
+                        result.AllowedAtTimeOfFiltering = result.IncludedAtTimeOfFiltering && wasAllowed;
                     }
                     else
                     {
