@@ -15,13 +15,13 @@ namespace ZenveLin.Concrete
         /// </summary>
         public T[] PtrToArray<T>(IntPtr ptr, uint count)
         {
-            var list = new T[(int)count];
+            var items = new T[count];
             for (var i=0; i<count; ++i)
             {
                 var current = IntPtr.Add(ptr, i * Marshal.SizeOf(typeof(T)));
-                list[i] = (T)Marshal.PtrToStructure(current, typeof(T));
+                items[i] = (T)Marshal.PtrToStructure(current, typeof(T));
             }
-            return list;
+            return items;
         }
 
         public TTo[] PtrToArrayWithConversion<TFrom, TTo>(IntPtr ptr, uint count, Func<TFrom, TTo> convertFunc)
