@@ -167,7 +167,7 @@ namespace ZenveLin
                 using (var filter = this.container.Resolve<Abstract.IGarsaviaCredentialProviderFilter>())
                 {
                     var returnValue = filter.UpdateRemoteCredential(ref pcpcsIn, out pcpcsOut);
-                    return returnValue == 0 ? Constants.S_OK : E_NOTIMPL;
+                    return returnValue == Constants.S_OK ? Constants.S_OK : E_NOTIMPL;
                 }
             }
             catch (Exception ex)

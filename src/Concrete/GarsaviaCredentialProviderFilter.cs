@@ -61,7 +61,7 @@ namespace ZenveLin.Concrete
                     break;
             }
 
-            bool ret = false;
+            bool updated = false;
             GarsaviaProviderState curState = stateService.GetGarsaviaProviderState();
 
             for (int i = 0; i < providerCount; i++)
@@ -89,7 +89,7 @@ namespace ZenveLin.Concrete
                             $"Allowing Garsavia password provider ({ComConstants.GarsaviaCredentialProviderClsid})");
                     }
 
-                    ret = true;
+                    updated = true;
                 }
                 //Restrict to only whitelisted providers
                 else if (scenarioSupported && curState.GarsaviaProviderEnabled && allowed[i] &&
@@ -101,7 +101,7 @@ namespace ZenveLin.Concrete
                         $"Disallowing credential provider ({providerClassIds[i]})");
 
                     allowed[i] = false;
-                    ret = true;
+                    updated = true;
                 }
                 else
                 {
@@ -114,7 +114,7 @@ namespace ZenveLin.Concrete
                 }
             }
 
-            return ret;
+            return updated;
         }
 
         /// <summary>
